@@ -151,21 +151,17 @@ namespace MobileInventoryCSLibrary.Tests
             {
                 var form = new frmDropboxSetup();
                 var captions = new List<string>();
-                bool openAfterBox = false, enabledAfterBox = false;
+                bool openAfterBox = false;
 
                 DialogResult result = Run(form, () =>
                 {
                     Fill(form, "key", "secret", "used-code");
                     ButtonOf(form, "Step 4").PerformClick();
-                }, 1, captions, () =>
-                {
-                    openAfterBox = form.Visible;
-                    enabledAfterBox = ButtonOf(form, "Step 4").Enabled;
-                });
+                }, 1, captions, () => openAfterBox = form.Visible);
 
                 Assert.Equal(new[] { "Connection Failed" }, captions);
                 Assert.True(openAfterBox);
-                Assert.True(enabledAfterBox);
+                Assert.True(ButtonOf(form, "Step 4").Enabled);
                 Assert.NotEqual(DialogResult.OK, result);
                 Assert.Null(form.DropboxAppKey);
                 Assert.Null(form.DropboxAppSecret);
