@@ -90,12 +90,15 @@ namespace MobileInventoryCSLibrary.Tests
         private static Button ButtonOf(Form form, string text) =>
             form.Controls.OfType<Button>().Single(b => b.Text.StartsWith(text));
 
-        private static void Fill(Form form, string key, string secret, string code)
-        {
-            form.Controls.Find("txtAppKey", false)[0].Text = key;
-            form.Controls.Find("txtAppSecret", false)[0].Text = secret;
-            form.Controls.Find("txtAuthCode", false)[0].Text = code;
-        }
+        // Fills the three boxes, clicks Connect and closes the one message box that follows.
+        private static DialogResult Connect(frmDropboxSetup form, string key, string secret, string code, List<string> captions, Action check = null) =>
+            Run(form, () =>
+            {
+                form.Controls.Find("txtAppKey", false)[0].Text = key;
+                form.Controls.Find("txtAppSecret", false)[0].Text = secret;
+                form.Controls.Find("txtAuthCode", false)[0].Text = code;
+                ButtonOf(form, "Step 4").PerformClick();
+            }, 1, captions, check);
 
         [Fact]
         public void OpenBrowserWarnsWithoutAppKeyAndUrlAsksForOfflineCode()
@@ -125,11 +128,7 @@ namespace MobileInventoryCSLibrary.Tests
                 var form = new frmDropboxSetup();
                 var captions = new List<string>();
 
-                DialogResult result = Run(form, () =>
-                {
-                    Fill(form, " key ", "secret", "code-1");
-                    ButtonOf(form, "Step 4").PerformClick();
-                }, 1, captions);
+                DialogResult result = Connect(form, " key ", "secret", "code-1", captions);
 
                 Assert.Equal(DialogResult.OK, result);
                 Assert.Equal(new[] { "Connected!" }, captions);
@@ -153,11 +152,7 @@ namespace MobileInventoryCSLibrary.Tests
                 var captions = new List<string>();
                 bool openAfterBox = false;
 
-                DialogResult result = Run(form, () =>
-                {
-                    Fill(form, "key", "secret", "used-code");
-                    ButtonOf(form, "Step 4").PerformClick();
-                }, 1, captions, () => openAfterBox = form.Visible);
+                DialogResult result = Connect(form, "key", "secret", "used-code", captions, () => openAfterBox = form.Visible);
 
                 Assert.Equal(new[] { "Connection Failed" }, captions);
                 Assert.True(openAfterBox);
@@ -180,11 +175,7 @@ namespace MobileInventoryCSLibrary.Tests
                 var form = new frmDropboxSetup();
                 var captions = new List<string>();
 
-                Run(form, () =>
-                {
-                    Fill(form, key, secret, code);
-                    ButtonOf(form, "Step 4").PerformClick();
-                }, 1, captions);
+                Connect(form, key, secret, code, captions);
 
                 Assert.Equal(new[] { "Validation" }, captions);
                 Assert.Empty(endpoint.Requests);
